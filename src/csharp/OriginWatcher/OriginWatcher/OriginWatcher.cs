@@ -25,10 +25,10 @@ namespace OriginWatcher
             Log($"{AppName} (v{AppVersion})");
             Log($"Running as: {Environment.UserName}");
 
-            TerminateIfNotProperLaunch2(LauncherName);
+            TerminateIfNotProperLaunch(LauncherName);
         }
 
-        public static void TerminateIfNotProperLaunch2(string launcher_process)
+        public static void TerminateIfNotProperLaunch(string launcher_process)
         {
             try
             {
@@ -108,26 +108,26 @@ namespace OriginWatcher
             return false;
         }
 
-        public static int TerminateLauncher(string launcher_proccess)
+        public static int TerminateLauncher(string launcher_process)
         {
             var iteration = 1;
             var success = false;
             do
             {
-                Log($"Terminating {launcher_proccess} process... (attempt {iteration}/5)");
-                success = KillProcessByName(launcher_proccess);
+                Log($"Terminating {launcher_process} process... (attempt {iteration}/5)");
+                success = KillProcessByName(launcher_process);
                 iteration++;
                 Thread.Sleep(1000);
             } while (success == false && iteration <= 5);
 
             if (!success)
             {
-                Log($"Failed to terminate {launcher_proccess} process!");
+                Log($"Failed to terminate {launcher_process} process!");
                 return 1;
             }
             else
             {
-                Log($"Successfully terminated {launcher_proccess} process!");
+                Log($"Successfully terminated {launcher_process} process!");
                 return 0;
             }
         }
