@@ -196,9 +196,7 @@ namespace OriginWatcher
 
         public static void Log(string log_string)
         {
-            string oldLogPath = LogPath;
-
-            var logFilePath = $"{oldLogPath}\\origin_watcher.log";
+            var logFilePath = $"{LogPath}\\origin_watcher.log";
 
             try
             {
